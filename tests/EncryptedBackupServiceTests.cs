@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using FortuneKit.Application.Operations;
-using FortuneKit.Security;
 
 namespace FortuneKit.Security.Tests;
 

@@ -1,11 +1,12 @@
 /*
  * Packs application data into encrypted envelope files with AES-GCM and unpacks them again. The
  * per-machine path reads the database file and encrypts it with a key derived from the user name,
- * machine name and seed tag. Its restore writes a new database file rather than replacing the live
- * one. The portable path zips the data folder, leaving out excluded files, and encrypts the zip
- * with a password-derived key. Its restore decrypts, extracts to a temporary staging folder, then
- * copies file by file into the target, saving any file it overwrites for rollback. Both envelopes
- * share one layout: magic bytes, a zero byte, salt, nonce, tag, ciphertext.
+ * machine name, seed tag and a random secret kept in the user's profile. Its restore writes a new
+ * database file rather than replacing the live one. The portable path zips the data folder, leaving
+ * out excluded files, and encrypts the zip with a password-derived key. Its restore decrypts,
+ * extracts to a temporary staging folder, then copies file by file into the target, saving any file
+ * it overwrites and noting any file it adds for rollback. Both envelopes share one layout: magic
+ * bytes, a zero byte, salt, nonce, tag, ciphertext.
  */
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -167,6 +168,7 @@ public sealed class EncryptedBackupService : IApplicationBackupService, IPortabl
         Directory.CreateDirectory(staging);
         Directory.CreateDirectory(targetDataRoot);
         Directory.CreateDirectory(rollback);
+        List<string> created = [];
         try
         {
             // Extracting to staging first means a corrupt or hostile archive fails before any
@@ -180,13 +182,18 @@ public sealed class EncryptedBackupService : IApplicationBackupService, IPortabl
                 // Checks again against the real target, because relative paths from staging are
                 // combined with a different root.
                 EnsureInside(targetDataRoot, target);
-                // Only files about to be overwritten are copied into rollback, under the same
-                // relative path, so the catch block can put them back.
+                // Files about to be overwritten are copied into rollback, under the same relative
+                // path, and new files are noted, so the catch block can put back the first and
+                // delete the second.
                 if (File.Exists(target))
                 {
                     string saved = Path.Combine(rollback, relative);
                     Directory.CreateDirectory(Path.GetDirectoryName(saved)!);
                     File.Copy(target, saved, true);
+                }
+                else
+                {
+                    created.Add(target);
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.Copy(source, target, true);
@@ -194,8 +201,13 @@ public sealed class EncryptedBackupService : IApplicationBackupService, IPortabl
         }
         catch
         {
-            // On any failure, including cancellation, each saved original is copied back over
-            // whatever the loop wrote; the original exception is then rethrown.
+            // On any failure, including cancellation, each file the loop added is deleted and each
+            // saved original is copied back over whatever the loop wrote; the original exception
+            // is then rethrown.
+            foreach (string added in created)
+            {
+                if (File.Exists(added)) File.Delete(added);
+            }
             foreach (string saved in Directory.EnumerateFiles(rollback, "*", SearchOption.AllDirectories))
             {
                 string target = Path.Combine(targetDataRoot, Path.GetRelativePath(rollback, saved));
@@ -281,20 +293,50 @@ public sealed class EncryptedBackupService : IApplicationBackupService, IPortabl
         byte[] plaintext = new byte[cipherText.Length];
         byte[] key = DeriveKey(salt);
 
-        using var aesGcm = new AesGcm(key, TagSize);
-        // A wrong tag, key or header makes AesGcm throw a CryptographicException, which is not
-        // caught here, unlike in DecryptPortable.
-        aesGcm.Decrypt(nonce, cipherText, tag, plaintext, Encoding.UTF8.GetBytes(_format.Magic));
+        // A wrong tag, key or header makes AesGcm throw a CryptographicException. Backups made
+        // before the profile secret joined the key are tried once more without it; that second
+        // exception is not caught here, unlike in DecryptPortable.
+        try
+        {
+            using var aesGcm = new AesGcm(key, TagSize);
+            aesGcm.Decrypt(nonce, cipherText, tag, plaintext, Encoding.UTF8.GetBytes(_format.Magic));
+        }
+        catch (CryptographicException)
+        {
+            using var aesGcm = new AesGcm(DeriveKey(salt, withProfileSecret: false), TagSize);
+            aesGcm.Decrypt(nonce, cipherText, tag, plaintext, Encoding.UTF8.GetBytes(_format.Magic));
+        }
 
         return plaintext;
     }
 
-    private byte[] DeriveKey(byte[] salt)
+    private byte[] DeriveKey(byte[] salt, bool withProfileSecret = true)
     {
         // Renaming the account or the computer changes this seed, so backups made before the
-        // rename can no longer be opened.
+        // rename can no longer be opened. The names are not secret; the profile secret is what
+        // keeps the key from being worked out from them.
         string seed = $"{Environment.UserName}|{Environment.MachineName}|{_format.KeySeedTag}";
+        if (withProfileSecret) seed += "|" + Convert.ToBase64String(LoadProfileSecret());
         return Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(seed), salt, Iterations, HashAlgorithmName.SHA256, KeySize);
+    }
+
+    /// <summary>
+    /// Reads the random secret kept in this user's local application data folder, creating it on
+    /// first use, readable by its owner alone on Unix. Without it, machine-bound backups made since
+    /// it was created can no longer be opened.
+    /// </summary>
+    private static byte[] LoadProfileSecret()
+    {
+        string profile = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+        string path = Path.Combine(profile, "FortuneKit", "backup.key");
+        if (File.Exists(path)) return File.ReadAllBytes(path);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        byte[] secret = RandomNumberGenerator.GetBytes(KeySize);
+        FileStreamOptions options = new() { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        using FileStream stream = new(path, options);
+        stream.Write(secret);
+        return secret;
     }
 
     private byte[] EncryptPortable(byte[] payload, string password)

@@ -10,6 +10,9 @@ public sealed class EncryptedBackupServiceTests : IDisposable
     private const string Password = "correct horse";
     private readonly string _root = Directory.CreateTempSubdirectory("backup-tests-").FullName;
 
+    // The profile secret lives under XDG_DATA_HOME on Unix, so each test gets its own profile.
+    public EncryptedBackupServiceTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", In("profile"));
+
     public void Dispose() => Directory.Delete(_root, true);
 
     private string In(params string[] parts) => Path.Combine([_root, .. parts]);
@@ -45,6 +48,10 @@ public sealed class EncryptedBackupServiceTests : IDisposable
         Assert.StartsWith("restored-test-", Path.GetFileName(restore.Path));
         Assert.Equal(database, await File.ReadAllBytesAsync(restore.Path));
         Assert.Equal(database, await File.ReadAllBytesAsync(In("live.db")));
+
+        // Same user, machine and seed tag, but another profile secret: the names alone open nothing.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", In("other-profile"));
+        await Assert.ThrowsAnyAsync<CryptographicException>(() => service.RestoreBackupAsync(backup.Path, In("elsewhere")));
     }
 
     [Fact]

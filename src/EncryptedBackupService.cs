@@ -439,10 +439,10 @@ public sealed class EncryptedBackupService : IApplicationBackupService, IPortabl
             if (string.IsNullOrEmpty(entry.Name)) continue;
             // GetFullPath resolves any ".." in the entry name, so EnsureInside sees the real
             // destination.
-            string result = Path.GetFullPath(Path.Combine(staging, entry.FullName));
-            EnsureInside(staging, result);
-            Directory.CreateDirectory(Path.GetDirectoryName(result)!);
-            entry.ExtractToFile(result, true);
+            string destination = Path.GetFullPath(Path.Combine(staging, entry.FullName));
+            EnsureInside(staging, destination);
+            Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+            entry.ExtractToFile(destination, true);
         }
     }
 
